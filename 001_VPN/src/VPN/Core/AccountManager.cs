@@ -123,7 +123,7 @@ namespace VPN.Core
                 StartMonitoringAccount();
                 
                 SentrySdk.ConfigureScope(scope => {
-                    scope.User = new Sentry.User
+                    scope.User = new Sentry.SentryUser
                     {
                         Id = SettingsManager.UniqueIdentifier,
                         Email = accountData.Account.Email
@@ -184,7 +184,7 @@ namespace VPN.Core
             StartMonitoringAccount();
             
             SentrySdk.ConfigureScope(scope => {
-                scope.User = new Sentry.User
+                scope.User = new Sentry.SentryUser
                 {
                     Id = SettingsManager.UniqueIdentifier,
                     Email = accountData.Account.Email
@@ -241,7 +241,7 @@ namespace VPN.Core
                     StartMonitoringAccount();
                     
                     SentrySdk.ConfigureScope(scope => {
-                        scope.User = new Sentry.User
+                        scope.User = new Sentry.SentryUser
                         {
                             Id = SettingsManager.UniqueIdentifier,
                             Email = accountData.Account.Email

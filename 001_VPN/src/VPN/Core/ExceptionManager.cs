@@ -19,10 +19,9 @@ namespace VPN.Core
         {
             // The extra data lives only in this temporary scope. The global scope, including the
             // user set at login, is left unchanged.
-            SentrySdk.WithScope(scope =>
+            SentrySdk.CaptureException(ex, scope =>
             {
                 scope.SetExtra("data", extraData);
-                SentrySdk.CaptureException(ex);
             });
             SentrySdk.FlushAsync(TimeSpan.FromSeconds(2));
         }
@@ -30,24 +29,22 @@ namespace VPN.Core
         public static void CaptureMessageAsUser(string identifier, string email, string message, object extraData = null)
         {
             if(extraData == null) {
-                SentrySdk.WithScope(scope => {
-                    scope.User = new Sentry.User
+                SentrySdk.CaptureMessage(message, scope => {
+                    scope.User = new Sentry.SentryUser
                     {
                         Id = identifier,
                         Email = email
                     };
-                    SentrySdk.CaptureMessage(message, SentryLevel.Info);
-                });
+                }, SentryLevel.Info);
             } else {
-                SentrySdk.WithScope(scope => {
-                    scope.User = new Sentry.User
+                SentrySdk.CaptureMessage(message, scope => {
+                    scope.User = new Sentry.SentryUser
                     {
                         Id = identifier,
                         Email = email
                     };
                     scope.SetExtra("data", extraData);
-                    SentrySdk.CaptureMessage(message, SentryLevel.Info);
-                });
+                }, SentryLevel.Info);
             }
             SentrySdk.FlushAsync(TimeSpan.FromSeconds(2));
         }
@@ -58,10 +55,9 @@ namespace VPN.Core
                 // Captured in the global scope, so it carries the user set at login, if any.
                 SentrySdk.CaptureMessage(message, SentryLevel.Info);
             } else {
-                SentrySdk.WithScope(scope => {
+                SentrySdk.CaptureMessage(message, scope => {
                     scope.SetExtra("data", extraData);
-                    SentrySdk.CaptureMessage(message, SentryLevel.Info);
-                });
+                }, SentryLevel.Info);
             }
             SentrySdk.FlushAsync(TimeSpan.FromSeconds(2));
         }

@@ -87,7 +87,7 @@ public class VPNApp
             if (answer == System.Windows.MessageBoxResult.Yes)
             {
                 SettingsManager.ResetSettings();
-                System.Diagnostics.Process.Start(System.Windows.Application.ResourceAssembly.Location);
+                System.Diagnostics.Process.Start(Environment.ProcessPath);
             }
             System.Windows.Application.Current.Shutdown();
             return;
@@ -111,7 +111,7 @@ public class VPNApp
         if (AccountManager.IsAuthenticated && AccountManager.Account != null)
         {
             SentrySdk.ConfigureScope(scope => {
-                scope.User = new User
+                scope.User = new SentryUser
                 {
                     Id = SettingsManager.UniqueIdentifier,
                     Email = AccountManager.Account.Email
@@ -121,7 +121,7 @@ public class VPNApp
         else
         {
             SentrySdk.ConfigureScope(scope => {
-                scope.User = new User
+                scope.User = new SentryUser
                 {
                     Id = SettingsManager.UniqueIdentifier
                 };
