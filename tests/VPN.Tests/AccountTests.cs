@@ -17,7 +17,7 @@ namespace VPN.Tests
         public async Task RegisterWithTheMailedCodeThenLogInAndReadTheAccount()
         {
             using var api = TestSetup.StartApi(latestBuild: 42);
-            Assert.True(await APIServer.SendRegistrationCode("ann@mail.example"));
+            Assert.True(await new AccountManager(1, TestSetup.FreshSettings()).SendRegistrationCode("ann@mail.example"));
             Assert.Contains("ann@mail.example", api.Outbox.Single());
             var refused = await APIServer.Register("device", "ann@mail.example", "first-secret", "000000");
             Assert.False(refused.IsSuccess);
