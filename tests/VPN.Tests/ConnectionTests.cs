@@ -1,6 +1,8 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Stubs;
 using VPN.API;
@@ -70,6 +72,29 @@ namespace VPN.Tests
                 Assert.Equal((port5, port4), (settings.LocalSOCKS5Port, settings.LocalSOCKS4Port));
             }
             finally { busy.Stop(); }
+        }
+
+        [Fact]
+        public async Task EachCallToTheServiceClosesItsConnection()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                var local = new LocalServiceManager("DalrotiaVPNService", "DalrotiaVPNService.exe",
+                    ((IPEndPoint)listener.LocalEndpoint).Port, @"Dalrotia\VPN");
+                var call = local.GetConnectionStartDate();
+                using var socket = await listener.AcceptSocketAsync();
+                var buffer = new byte[4096];
+                await socket.ReceiveAsync(buffer, SocketFlags.None);
+                await socket.SendAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 5\r\n\r\nfalse"), SocketFlags.None);
+                Assert.Null(await call);
+
+                // A client left open would hold the connection until its idle timeout.
+                using var wait = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+                while (await socket.ReceiveAsync(buffer, SocketFlags.None, wait.Token) > 0) { }
+            }
+            finally { listener.Stop(); }
         }
 
         [Fact]

@@ -80,8 +80,8 @@ namespace VPN.Core
 
         private HttpClient CreateHttpClient()
         {
-            // A new client is made for each call. When the 10-second timeout expires, the call
-            // throws TaskCanceledException.
+            // A new client is made for each call, and the caller disposes it. When the 10-second
+            // timeout expires, the call throws TaskCanceledException.
             return new HttpClient
             {
                 BaseAddress = new Uri(BuildApiBaseURL()),
@@ -95,7 +95,8 @@ namespace VPN.Core
 
         private async Task<T> InvokeLocalServiceMethod<T>(string methodName, object data)
         {
-            var response = await CreateHttpClient().PostAsJsonAsync(methodName, data);
+            using var client = CreateHttpClient();
+            using var response = await client.PostAsJsonAsync(methodName, data);
             if (response == null)
                 return default(T);
 
@@ -121,7 +122,8 @@ namespace VPN.Core
         {
             // A null body is sent as empty content. The body text is returned whatever the HTTP
             // status, and callers interpret it.
-            HttpResponseMessage response = await CreateHttpClient().PostAsync(methodName, new StringContent(postBody ?? string.Empty));
+            using var client = CreateHttpClient();
+            using HttpResponseMessage response = await client.PostAsync(methodName, new StringContent(postBody ?? string.Empty));
             if (response == null)
                 return null;
 
@@ -130,7 +132,8 @@ namespace VPN.Core
 
         private async Task<string> InvokeSimpleJsonLocalServiceMethod(string methodName, object data)
         {
-            var response = await CreateHttpClient().PostAsJsonAsync(methodName, data);
+            using var client = CreateHttpClient();
+            using var response = await client.PostAsJsonAsync(methodName, data);
             if (response == null)
                 return null;
 
