@@ -107,10 +107,10 @@ namespace VPN.Core
 
             // A JSON null deserializes to null and fails the pattern check, so default(T) is
             // returned.
-            var getData = JsonConvert.DeserializeObject<T>(responseContent);
-            if (getData is T TResult)
+            var value = JsonConvert.DeserializeObject<T>(responseContent);
+            if (value is T result)
             { 
-                 return TResult;
+                 return result;
             }
             else
             { 
@@ -144,18 +144,14 @@ namespace VPN.Core
         {
             try
             {
-                var proxy_hostname = node.BuildProxyUrl();
-                var proxy_username = account.BuildProxyUsername();
-                var proxy_password = proxyToken;
-                var proxy_email = account.Email;
                 var result = await InvokeSimpleJsonLocalServiceMethod("enable_proxy", 
                 new 
                 { 
-                    proxy_hostname = proxy_hostname, 
-                    proxy_username = proxy_username, 
-                    proxy_password = proxy_password, 
+                    proxy_hostname = node.BuildProxyUrl(), 
+                    proxy_username = account.BuildProxyUsername(), 
+                    proxy_password = proxyToken, 
                     use_smart_route = useSmartRouting,
-                    proxy_email = proxy_email
+                    proxy_email = account.Email
                 });
                 // Any response body counts as success. Its text is not inspected.
                 return result != null;

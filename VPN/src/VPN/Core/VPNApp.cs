@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using VPN.API;
@@ -428,7 +429,7 @@ public class VPNApp
                 var nodeList = await LocationsManager.GetNodeList();
                 if (nodeList != null)
                 {
-                    var newSelectedNode = System.Linq.Enumerable.FirstOrDefault(nodeList, node => node.IDName == selectedNode.IDName);
+                    var newSelectedNode = nodeList.FirstOrDefault(node => node.IDName == selectedNode.IDName);
                     if (newSelectedNode != null)
                     {
                         ConnectionManager.SelectedNode = newSelectedNode;
